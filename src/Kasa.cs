@@ -548,11 +548,31 @@ namespace KasaLib
 
         public void SaveAuthCache()
         {
+            lock (_authLock)
+            {
+                AuthCache entry = new AuthCache
+                {
+                    seq = EncryptionSession.GetSeqeunce(),
+                    localseed = localseed,
+                    remoteseed = remoteseed,
+                    serverhash = serverhash,
+                    local_seed_auth_hash = local_seed_auth_hash,
+                    sessionid = sessionid,
+                    IPAddress = ip
+                };
+                // Cookies sent without a path are kept under /app, the handshake URLs' path.
+                System.Net.Cookie? timeout = cookies.GetCookies(new Uri($"http://{ip}:{port}/app/request"))[TIMEOUT_COOKIE_NAME];
+                if (timeout != null)
+                {
+                    entry.SessionExpire = DateTime.UtcNow.AddSeconds(int.Parse(timeout.Value));
+                }
+                authCache[ip] = entry;
+            }
         }
 
         /// <summary>
-        /// Static cache is shared by all instances through _authLock; no shown code fills or reads
-        /// it.
+        /// Static cache is shared by all instances through _authLock; SaveAuthCache fills it after
+        /// every successful request, keyed by IP address, and no code reads it.
         /// </summary>
         private static Dictionary<string, AuthCache> authCache = new Dictionary<string, AuthCache>();
         private static readonly object _authLock = new object();

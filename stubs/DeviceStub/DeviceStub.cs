@@ -81,13 +81,14 @@ namespace KasaLib.Stubs
         private void Handle(HttpListenerContext context)
         {
             using var response = context.Response;
-            var body = new System.IO.MemoryStream();
-            context.Request.InputStream.CopyTo(body);
+            var stream = new System.IO.MemoryStream();
+            context.Request.InputStream.CopyTo(stream);
+            byte[] body = stream.ToArray();
             byte[] reply;
             switch (context.Request.Url?.AbsolutePath)
             {
                 case "/app/handshake1":
-                    localseed = body.ToArray();
+                    localseed = body;
                     remoteseed = RandomNumberGenerator.GetBytes(16);
                     sessionid = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
                     EncryptionSession = null;
@@ -96,7 +97,7 @@ namespace KasaLib.Stubs
                     response.AppendCookie(new Cookie(TIMEOUT_COOKIE_NAME, "86400"));
                     break;
                 case "/app/handshake2":
-                    if (!body.ToArray().SequenceEqual(SHA256.HashData(remoteseed.Concat(localseed).Concat(authhash).ToArray())))
+                    if (!body.SequenceEqual(SHA256.HashData(remoteseed.Concat(localseed).Concat(authhash).ToArray())))
                     {
                         response.StatusCode = 403;
                         return;
@@ -112,7 +113,7 @@ namespace KasaLib.Stubs
                     }
                     int seq = int.Parse(context.Request.QueryString["seq"] ?? "");
                     EncryptionSession.SetSeqeunce(seq);
-                    JsonNode? request = JsonNode.Parse(EncryptionSession.Decrypt(body.ToArray()));
+                    JsonNode? request = JsonNode.Parse(EncryptionSession.Decrypt(body));
                     EncryptionSession.SetSeqeunce(seq - 1);
                     reply = EncryptionSession.Encrypt(Answer(request).ToJsonString()).data;
                     break;

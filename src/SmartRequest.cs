@@ -9,15 +9,15 @@ namespace KasaLib
     internal class SmartRequest
     {
         // Required string fields
-        internal string method { get; set; } = "";
+        public string method { get; set; } = "";
         /// <summary>
         /// Held as a string, so it serialises as a JSON string rather than a number.
         /// </summary>
-        internal string request_time_milis { get; set; } = "";
-        internal string terminal_uuid { get; set; } = "";
+        public string request_time_milis { get; set; } = "";
+        public string terminal_uuid { get; set; } = "";
 
         // JSON property name remapped explicitly to params via JsonPropertyNameAttribute
         [JsonPropertyName("params")]
-        internal Dictionary<string, Dictionary<string, string>> param { get; set; } = new Dictionary<string, Dictionary<string, string>>();
+        public Dictionary<string, Dictionary<string, string>> param { get; set; } = new Dictionary<string, Dictionary<string, string>>();
     }
 }

@@ -101,7 +101,6 @@ namespace KasaLib
             if (httpResponseMessage.StatusCode == HttpStatusCode.OK)
             {
                 byte[] responseBody = httpResponseMessage.Content.ReadAsByteArrayAsync().Result;
-                String stbody = System.Text.Encoding.UTF8.GetString(responseBody);
                 // Reply layout: first 16 bytes are the device seed, the rest is its proof hash. A
                 // body shorter than 16 bytes throws here.
                 remoteseed = new byte[16];
@@ -134,7 +133,6 @@ namespace KasaLib
             var httpResponseMessage = SendRequest($"http://{ip}:{port}/app/handshake2", content);
             // The body is read before the status check, so it is consumed on every outcome.
             byte[] responseBody = httpResponseMessage.Content.ReadAsByteArrayAsync().Result;
-            String stbody = System.Text.Encoding.UTF8.GetString(responseBody);
 
             if (httpResponseMessage.StatusCode == HttpStatusCode.OK)
             {
@@ -162,15 +160,13 @@ namespace KasaLib
         {
             using (SHA256 shaM = SHA256.Create())
             {
-                byte[] computedHash;
                 // Copy order is local seed, remote seed, auth hash, which differs from the order
                 // of the size sum; only the order of the copies matters.
                 byte[] local_seed_auth_hash = new byte[localseed.Length + authhash.Length + remoteseed.Length];
                 Array.Copy(localseed, 0, local_seed_auth_hash, 0, localseed.Length);
                 Array.Copy(remoteseed, 0, local_seed_auth_hash, localseed.Length, remoteseed.Length);
                 Array.Copy(authhash, 0, local_seed_auth_hash, localseed.Length + remoteseed.Length, authhash.Length);
-                computedHash = shaM.ComputeHash(local_seed_auth_hash);
-                return computedHash;
+                return shaM.ComputeHash(local_seed_auth_hash);
             }
         }
 
@@ -185,15 +181,13 @@ namespace KasaLib
         {
             using (SHA256 shaM = SHA256.Create())
             {
-                byte[] computedHash;
                 // Mirror of the handshake1 hash with the seeds swapped; swapping them back gives a
                 // different digest.
                 byte[] remote_seed_auth_hash = new byte[remoteseed.Length + localseed.Length + authhash.Length];
                 Array.Copy(remoteseed, 0, remote_seed_auth_hash, 0, remoteseed.Length);
                 Array.Copy(localseed, 0, remote_seed_auth_hash, remoteseed.Length, localseed.Length);
                 Array.Copy(authhash, 0, remote_seed_auth_hash, remoteseed.Length + localseed.Length, authhash.Length);
-                computedHash = shaM.ComputeHash(remote_seed_auth_hash);
-                return computedHash;
+                return shaM.ComputeHash(remote_seed_auth_hash);
             }
         }
 

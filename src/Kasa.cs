@@ -322,7 +322,7 @@ namespace KasaLib
 
                 // sessionid is refreshed from the container after every call; StartFreshSession
                 // fails if handshake1 and handshake2 end without one.
-                foreach (System.Net.Cookie cookie in cookies.GetCookies(new Uri(requestUrl)).Cast<System.Net.Cookie>())
+                foreach (System.Net.Cookie cookie in cookies.GetCookies(new Uri(requestUrl)))
                 {
                     if (cookie.Name == SESSION_COOKIE_NAME)
                     {
@@ -699,13 +699,13 @@ namespace KasaLib
                 GenerateCipher();
 
                 byte[] inpayload;
-                if (msg is string)
+                if (msg is string text)
                 {
-                    inpayload = Encoding.UTF8.GetBytes((string)msg);
+                    inpayload = Encoding.UTF8.GetBytes(text);
                 }
-                else if (msg is byte[])
+                else if (msg is byte[] bytes)
                 {
-                    inpayload = (byte[])msg;
+                    inpayload = bytes;
                 }
                 else
                 {

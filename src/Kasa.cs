@@ -666,10 +666,10 @@ namespace KasaLib
                     var fulliv = sha256.ComputeHash(combined);
                     // Only 12 bytes of IV are kept; the 4-byte sequence is appended per message to
                     // make the 16-byte AES IV.
-                    var temp = new byte[12];
-                    Array.Copy(fulliv, 0, temp, 0, 12);
+                    var iv = new byte[12];
+                    Array.Copy(fulliv, 0, iv, 0, 12);
                     int seq = BitConverter.ToInt32(new byte[] { fulliv[31],fulliv[30],fulliv[29],fulliv[28] }, 0);
-                    return (temp, seq);
+                    return (iv, seq);
                 }
             }
             private byte[] SigDerive(byte[] local_seed, byte[] remote_seed, byte[] user_hash)
@@ -688,7 +688,7 @@ namespace KasaLib
             private void GenerateCipher()
             {
                 // IV = 12 derived bytes + big-endian sequence, e.g. seq 5 ends in 00 00 00 05.
-                byte[] newpayload = Combine(_iv, PackSignedLong(_seq));
+                byte[] newpayload = Combine(_iv, PackSignedInt(_seq));
                 _aes.IV = newpayload;
             }
             public (byte[] data, int seq) Encrypt(object msg)
@@ -714,7 +714,7 @@ namespace KasaLib
                 using (ICryptoTransform encryptor = _aes.CreateEncryptor())
                 {
                     byte[] cipher_text = encryptor.TransformFinalBlock(inpayload, 0, inpayload.Length);
-                    byte[] newpayload = PackSignedLong(_seq);
+                    byte[] newpayload = PackSignedInt(_seq);
                     // Message = SHA256(sig prefix + seq + ciphertext) followed by ciphertext; 32 +
                     // ciphertext bytes long.
                     byte[] sigpayload = Combine(_sig, newpayload, cipher_text);
@@ -779,10 +779,9 @@ namespace KasaLib
             /// </summary>
             /// <param name="value">int value to convert to byte array</param>
             /// <returns>byte array</returns>
-            private static byte[] PackSignedLong(int value)
+            private static byte[] PackSignedInt(int value)
             {
-                // Four bytes for an int despite the name; reversed on little-endian hosts so
-                // output is always big-endian.
+                // Reversed on little-endian hosts so output is always big-endian.
                 byte[] bytes = BitConverter.GetBytes(value);
                 if (BitConverter.IsLittleEndian)
                     Array.Reverse(bytes);

@@ -10,7 +10,7 @@ namespace KasaLib
         private const byte INITIALIZATION_VECTOR = 171; // 0xAB
 
         /// <summary>
-        /// Yields encrypted bytes row by row based on the bitwise XOR chain array vector logic.
+        /// Yields the encrypted bytes one at a time, each XOR-chained to the one before.
         /// </summary>
         private static IEnumerable<byte> XorPayload(byte[] unencrypted)
         {
@@ -48,7 +48,7 @@ namespace KasaLib
         }
 
         /// <summary>
-        /// Yields decrypted bytes row by row based on the bitwise XOR chain array vector logic.
+        /// Yields the decrypted bytes one at a time, undoing the XOR chain.
         /// </summary>
         private static IEnumerable<byte> XorEncryptedPayload(byte[] ciphertext)
         {
